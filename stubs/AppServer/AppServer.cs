@@ -7,14 +7,16 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
 using System.Threading;
 using KBpRptlcBD.ServiceReference;
 using Mono.Data.Sqlite;
 
 namespace AppServer
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, IncludeExceptionDetailInFaults = true)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession)]
     public class AppServer : IKBpRptlcWCF
     {
         private static readonly SqliteConnection Db = new SqliteConnection("Data Source=:memory:");
@@ -34,6 +36,7 @@ namespace AppServer
                 operation.Behaviors.Add(new KnownTypesBehavior(operation));
             }
             host.Open();
+            foreach (ChannelDispatcher dispatcher in host.ChannelDispatchers) { dispatcher.ErrorHandlers.Add(new FaultReply()); }
             Console.WriteLine("AppServer listening on " + address);
             Thread.Sleep(Timeout.Infinite);
         }
@@ -55,6 +58,24 @@ namespace AppServer
             public override XmlObjectSerializer CreateSerializer(Type type, string name, string ns, IList<Type> knownTypes)
             {
                 return base.CreateSerializer(type, name, ns, (knownTypes ?? new Type[0]).Concat(declared).ToList());
+            }
+        }
+
+        /// <summary>
+        /// Mono sends no reply for an error unless it is given a fault that names the request it
+        /// answers: each error reaches the caller as a fault carrying its message.
+        /// </summary>
+        private class FaultReply : IErrorHandler
+        {
+            public bool HandleError(Exception error)
+            {
+                return true;
+            }
+
+            public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+            {
+                fault = Message.CreateMessage(version, new FaultException(error.Message, new FaultCode("Sender")).CreateMessageFault(), "http://kactus/fault");
+                fault.Headers.RelatesTo = OperationContext.Current.IncomingMessageHeaders.MessageId;
             }
         }
 
