@@ -77,8 +77,9 @@ namespace KBpRptlcBD
 
             try
             {
-                // The retry paths below repeat this call after a fresh login, so a request that
-                // reached the server before the connection dropped can be applied twice.
+                // The retry path below repeats this call after a fresh login, so a request that
+                // reached the server before the connection dropped can be applied twice. A timeout
+                // is not retried, since the server may have applied the delta.
                 pDataOut = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
 
                 // A null result is returned as DBNull so the COM caller receives an empty variant
@@ -104,15 +105,9 @@ namespace KBpRptlcBD
 
                 return pDataOut;
             }
-            catch (global::System.TimeoutException)
+            catch (global::System.TimeoutException e)
             {
-                InicializaServer();
-
-                pDataOut = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-
-                if (pDataOut == null) { return DBNull.Value; }
-
-                return pDataOut;
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message, null);
             }
             catch (System.Exception e)
             {
@@ -585,20 +580,17 @@ namespace KBpRptlcBD
             catch (global::System.ServiceModel.CommunicationException)
             {
                 // Reconnects and runs the statement once more. A statement that ran before the
-                // connection failed may execute twice.
+                // connection failed may execute twice. A timeout is not retried, since the server
+                // may have run the statement.
                 InicializaServer();
                 l_DataIN = (Object[])pDataIN;
                 llRetorno = com.EjecutarSQL(l_DataIN, out l_DataOUT, out pStError); ;
                 pDataOUT = l_DataOUT;
                 return llRetorno;
             }
-            catch (global::System.TimeoutException)
+            catch (global::System.TimeoutException ex)
             {
-                InicializaServer();
-                l_DataIN = (Object[])pDataIN;
-                llRetorno = com.EjecutarSQL(l_DataIN, out l_DataOUT, out pStError); ;
-                pDataOUT = l_DataOUT;
-                return llRetorno;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message, null);
             }
             catch (System.Exception ex)
             {

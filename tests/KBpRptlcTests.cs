@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
 using Xunit;
 
@@ -29,6 +31,25 @@ namespace KBpRptlcBD.Tests
             return (object[])rows;
         }
 
+        /// <summary>
+        /// Runs a call that inserts into late_t, whose trigger keeps the server busy for seconds,
+        /// on a channel that times out after half a second as it would after a minute's work, and
+        /// returns the rows of late_t once the server is done. A server of its own is used, read
+        /// through a session opened before: the stand-in opens no new session for a while after
+        /// a timed-out call.
+        /// </summary>
+        private object[] RowsAfterATimeout(string expected, Action<KBpRptlc> insertIntoLate)
+        {
+            using AppServerProcess lateServer = new AppServerProcess();
+            using KBpRptlc late = Login(lateServer), reader = Login(lateServer);
+            Sql(late, "create table late_t (a integer)");
+            Sql(late, "create trigger late_slow after insert on late_t begin with recursive c(x) as (select 1 union all select x + 1 from c where x < 10000000) select count(*) from c; end");
+            ((IContextChannel)typeof(KBpRptlc).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(late)).OperationTimeout = TimeSpan.FromSeconds(0.5);
+
+            Assert.StartsWith(expected, Assert.Throws<COMException>(() => insertIntoLate(late)).Message);
+            return Sql(reader, "select * from late_t");
+        }
+
         [Fact]
         public void ProgramLogin_AcceptsAUserAndRejectsAnEmptyOne()
         {
@@ -56,6 +77,8 @@ namespace KBpRptlcBD.Tests
             Assert.Equal(1, component.EjecutarSQL(new object[] { "select * from sql_missing" }, out object rows, out string error));
             Assert.Contains("no such table: sql_missing", error);
             Assert.Empty((object[])rows);
+
+            Assert.Single(RowsAfterATimeout("System.TimeoutException  El tiempo", late => late.EjecutarSQL(new object[] { "insert into late_t values (1)" }, out _, out _)));
         }
 
         [Fact]
@@ -92,6 +115,8 @@ namespace KBpRptlcBD.Tests
             Assert.Equal(1, errors);
             Assert.Contains("constraint", (string)((object[])result)[0], StringComparison.OrdinalIgnoreCase);
             Assert.Equal(3, Sql(component, "select * from upd_t").Length);
+
+            Assert.Single(RowsAfterATimeout("System.TimeoutExceptionEl tiempo", late => late.AS_ApplyUpdates("late_t", new object[] { new object[] { 1 } }, 0, out _, ref owner)));
         }
 
         [Fact]
