@@ -52,9 +52,8 @@ namespace KBpRptlcBD
         {
             Set_Appserver(g_valueA, g_valueB);
 
-            // A login result of 1 is treated as failure and surfaces the service's error text to
-            // the COM caller. A result of 0, which ProgramLogin also returns on a communication or
-            // timeout error, is taken as success, so the retry that follows may fail again.
+            // A login result of 1, which ProgramLogin also returns on a communication or timeout
+            // error, is treated as failure and surfaces the error text to the COM caller.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
@@ -66,8 +65,9 @@ namespace KBpRptlcBD
             g_valueA = valueA;
             g_valueB = valueB;
 
-            // Every call replaces the channel without closing the previous one. Only the latest
-            // channel is ever disposed.
+            // Every call replaces the channel; the previous one, most often faulted, is aborted.
+            if (com != null) { ((IClientChannel)com).Abort(); }
+
             com = new ServiceWrapper<IKBpRptlcWCF>(valueA, valueB).Channel;
         }
 
@@ -360,19 +360,18 @@ namespace KBpRptlcBD
             }
             catch (global::System.ServiceModel.CommunicationException e)
             {
-                // Transport failures do not throw here: the method reports 0 with the message in
-                // p_txtError and the integer 0 boxed as output. InicializaServer therefore cannot
-                // tell this case from success.
+                // Transport failures do not throw here: the method reports 1, a rejected login,
+                // with the message in p_txtError and the integer 0 boxed as output.
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
 
             }
             catch (global::System.TimeoutException e)
             {
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
 
             }
             catch (System.Exception e)
