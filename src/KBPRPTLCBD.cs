@@ -11,7 +11,7 @@ namespace KBpRptlcBD
     [ComVisible(true)]
     public interface IReportGateway
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -34,8 +34,8 @@ namespace KBpRptlcBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         public KBpRptlc()
         {
@@ -50,7 +50,7 @@ namespace KBpRptlcBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
 
             // A login result of 1, which ProgramLogin also returns on a communication or timeout
             // error, is treated as failure and surfaces the error text to the COM caller.
@@ -60,15 +60,15 @@ namespace KBpRptlcBD
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
 
             // Every call replaces the channel; the previous one, most often faulted, is aborted.
             if (com != null) { ((IClientChannel)com).Abort(); }
 
-            com = new ServiceWrapper<IKBpRptlcWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKBpRptlcWCF>(host, port).Channel;
         }
 
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
