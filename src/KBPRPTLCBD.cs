@@ -431,7 +431,7 @@ namespace KBpRptlcBD
         {
             try
             {
-                return com.BuscarFechaServidor(); ;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex)
             {
@@ -482,7 +482,7 @@ namespace KBpRptlcBD
                 object[] l_DataIN = (Object[])pArrPrograma;
                 object[] l_DataOUT;
 
-                com.BuscarPathProgramaArreglo(l_DataIN, pStParams, pStTipUsua, pStCodUsua, out l_DataOUT); ;
+                com.BuscarPathProgramaArreglo(l_DataIN, pStParams, pStTipUsua, pStCodUsua, out l_DataOUT);
                 pDataOUT = l_DataOUT;
             }
             catch (FaultException ex)
@@ -509,7 +509,7 @@ namespace KBpRptlcBD
             {
                 object[] l_DataIN = (Object[])pDataIN;
 
-                int llRetorno = com.GenerarRMT(l_DataIN); ;
+                int llRetorno = com.GenerarRMT(l_DataIN);
 
                 return llRetorno;
             }
@@ -537,7 +537,7 @@ namespace KBpRptlcBD
             {
                 object[] l_DataIN = (Object[])pDataIN;
 
-                com.AsignaEmpresa(l_DataIN); ;
+                com.AsignaEmpresa(l_DataIN);
 
             }
             catch (FaultException ex)
@@ -568,7 +568,7 @@ namespace KBpRptlcBD
             try
             {
                 l_DataIN = (Object[])pDataIN;
-                llRetorno = com.EjecutarSQL(l_DataIN, out l_DataOUT, out pStError); ;
+                llRetorno = com.EjecutarSQL(l_DataIN, out l_DataOUT, out pStError);
                 pDataOUT = l_DataOUT;
                 return llRetorno;
             }
@@ -583,7 +583,7 @@ namespace KBpRptlcBD
                 // may have run the statement.
                 InicializaServer();
                 l_DataIN = (Object[])pDataIN;
-                llRetorno = com.EjecutarSQL(l_DataIN, out l_DataOUT, out pStError); ;
+                llRetorno = com.EjecutarSQL(l_DataIN, out l_DataOUT, out pStError);
                 pDataOUT = l_DataOUT;
                 return llRetorno;
             }
