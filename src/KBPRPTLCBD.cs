@@ -349,7 +349,7 @@ namespace KBpRptlcBD
                 // rejected login.
                 int llRetorno = com.ProgramLogin(Parametros_entrada, out Parametros_salida, out p_txtError);
 
-                p_data_out = (Object)Parametros_salida;
+                p_data_out = Parametros_salida;
 
                 return llRetorno;
 
@@ -509,9 +509,7 @@ namespace KBpRptlcBD
             {
                 object[] l_DataIN = (Object[])pDataIN;
 
-                int llRetorno = com.GenerarRMT(l_DataIN);
-
-                return llRetorno;
+                return com.GenerarRMT(l_DataIN);
             }
             catch (FaultException ex)
             {
